@@ -29,7 +29,7 @@ internal sealed class Wizard : Form
         try
         {
             // Reuses the executable's own icon. If that fails, the default icon stays.
-            Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
+            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         }
         catch { }
 
@@ -65,7 +65,7 @@ internal sealed class Wizard : Form
         var browse = new Button { Text = "Change...", Bounds = new Rectangle(x + w - 80, 205, 80, 27) };
         browse.Click += (_, _) =>
         {
-            using var d = new FolderBrowserDialog { Description = "The folder GaldeVio Studio is installed in", UseDescriptionForTitle = true };
+            using var d = new FolderBrowserDialog { Description = "The folder GaldeVio Studio is installed in" };
             if (d.ShowDialog(this) == DialogResult.OK)
             {
                 // A subfolder is added so the files do not land straight in the chosen folder.
@@ -128,7 +128,7 @@ internal sealed class Wizard : Form
                     var pts = new PointF[6];
                     for (var i = 0; i < 6; i++)
                     {
-                        pts[i] = new PointF(cx + 7f * MathF.Cos((float)Math.PI / 3f * i + (float)Math.PI / 6f), cy + 7f * MathF.Sin((float)Math.PI / 3f * i + (float)Math.PI / 6f));
+                        pts[i] = new PointF(cx + 7f * (float)Math.Cos((float)Math.PI / 3f * i + (float)Math.PI / 6f), cy + 7f * (float)Math.Sin((float)Math.PI / 3f * i + (float)Math.PI / 6f));
                     }
                     g.DrawPolygon(grid, pts);
                 }
@@ -434,7 +434,7 @@ internal static class Program
             if (l.StartsWith("/dir="))
             {
                 // Surrounding quotes are stripped. If /dir= is given twice, the last one wins.
-                dir = a[5..].Trim('"');
+                dir = a.Substring(5).Trim('"');
                 continue;
             }
         }

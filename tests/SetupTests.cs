@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Text;
+using Xunit;
+
+namespace FensaTra.Tests;
+
+/// <summary>The three ways to install, run as a user runs them, and the rules they rest on.</summary>
+public class SetupTests
+{
+    private static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BridaVia-Setup.exe");
+
+    /// <summary>A new folder that stands for HOME, TMPDIR and the working folder.</summary>
+    private static string Home()
+    {
+        var d = Path.Combine(Path.GetTempPath(), "setup-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    /// <summary>Starts the built setup under mono in that home.</summary>
+    private static Process Start(string home, params string[] args)
+    {
+        var i = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, WorkingDirectory = home };
+        i.EnvironmentVariables["HOME"] = i.EnvironmentVariables["TMPDIR"] = home;
+        return Process.Start(i)!;
+    }
+
+    private static int Run(string home, params string[] args)
+    {
+        using var p = Start(home, args);
+        Assert.True(p.WaitForExit(60000));
+        return p.ExitCode;
+    }
+
+    /// <summary>Whether the shortcut holds the program's path.</summary>
+    private static bool Points(string lnk, string exe) =>
+        File.Exists(lnk) && Encoding.UTF8.GetString(File.ReadAllBytes(lnk)).Contains(exe + "\0");
+
+    [Fact]
+    public void SilentInstallMakesTheItemsAndAnswersWithItsExitCodes()
+    {
+        var home = Home();
+        var dir = Path.Combine(home, "GaldeVio Studio");
+        var exe = Path.Combine(dir, "BridaVia.exe");
+        var reg = Path.Combine(home, ".mono", "registry", "CurrentUser", "software");
+        Assert.Equal(0, Run(home, "/silent", "/dir=" + dir));
+        Assert.True(File.Exists(exe));
+        Assert.True(Points(Path.Combine(home, "Desktop", "GaldeVio Studio.lnk"), exe));
+        Assert.True(Points(Path.Combine(home, "GaldeVio Studio.lnk"), exe));
+        Assert.Contains(exe, File.ReadAllText(Path.Combine(reg, "microsoft", "windows", "currentversion", "uninstall", "bridavia", "values.xml")));
+        Assert.Contains("BridaVia.Project", File.ReadAllText(Path.Combine(reg, "classes", ".rbs", "values.xml")));
+
+        using (var app = Process.Start(exe)!)
+        {
+            Thread.Sleep(300);
+            Assert.Equal(3, Run(home, "/silent", "/dir=" + dir));
+            app.Kill();
+            app.WaitForExit();
+        }
+
+        Assert.Equal(2, Run(home, "/silent", "/dir="));
+        Assert.Contains("ArgumentException", File.ReadAllText(Path.Combine(home, "BridaVia-Setup-error.txt")));
+
+        var bare = Home();
+        Assert.Equal(0, Run(bare, "/silent", "/noshortcuts", "/noregistry", "/dir=" + dir));
+        Assert.False(File.Exists(Path.Combine(bare, "Desktop", "GaldeVio Studio.lnk")));
+        Assert.False(File.Exists(Path.Combine(bare, "GaldeVio Studio.lnk")));
+        Assert.False(Directory.Exists(Path.Combine(bare, ".mono", "registry")));
+    }
+
+    [Fact]
+    public void ResolveTrimsExpandsAndRefusesNothing()
+    {
+        Environment.SetEnvironmentVariable("SETUP_TEST", "x");
+        Assert.Equal(Path.GetFullPath(Path.Combine("x", "GaldeVio Studio")), Setup.Resolve("  \"%SETUP_TEST%/GaldeVio Studio\" "));
+        Assert.Throws<ArgumentException>(() => Setup.Resolve(" \"\" "));
+    }
+}

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using Microsoft.Win32;
 using Xunit;
 
 namespace FensaTra.Tests;
@@ -36,6 +37,23 @@ public class SetupTests
     private static bool Points(string lnk, string exe) =>
         File.Exists(lnk) && Encoding.UTF8.GetString(File.ReadAllBytes(lnk)).Contains(exe + "\0");
 
+    /// <summary>Ends every copy of the stand-in that runs from dir.</summary>
+    private static void End(string dir)
+    {
+        foreach (var p in Process.GetProcessesByName("BridaVia"))
+        {
+            try
+            {
+                if (p.MainModule!.FileName.StartsWith(dir))
+                {
+                    p.Kill();
+                    p.WaitForExit();
+                }
+            }
+            catch { }
+        }
+    }
+
     [Fact]
     public void SilentInstallMakesTheItemsAndAnswersWithItsExitCodes()
     {
@@ -66,6 +84,78 @@ public class SetupTests
         Assert.False(File.Exists(Path.Combine(bare, "Desktop", "GaldeVio Studio.lnk")));
         Assert.False(File.Exists(Path.Combine(bare, "GaldeVio Studio.lnk")));
         Assert.False(Directory.Exists(Path.Combine(bare, ".mono", "registry")));
+    }
+
+    [Fact]
+    public void WizardInstallsFromTheWindowAndFinishStartsTheProgram()
+    {
+        var home = Home();
+        var dir = Path.Combine(home, "GaldeVio Studio");
+        var empty = Assert.Throws<ArgumentException>(() => Setup.Resolve(" ")).Message;
+        var cwd = Environment.CurrentDirectory;
+        // Under Mono the Start menu shortcut lands in the working folder.
+        Environment.CurrentDirectory = home;
+        Wizard? w = null;
+        using var shown = new ManualResetEventSlim();
+        var ui = new Thread(() =>
+        {
+            ApplicationConfiguration.Initialize();
+            w = new Wizard();
+            w.Shown += (_, _) => shown.Set();
+            Application.Run(w);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        try
+        {
+            Assert.True(shown.Wait(30000));
+            T On<T>(Func<T> f) => (T)w!.Invoke(f);
+            var go = On(() => w!.Controls.OfType<Button>().Single(b => b.Text == "Install"));
+            On(() =>
+            {
+                w!.Controls.OfType<TextBox>().Single().Text = " ";
+                go.PerformClick();
+                return 0;
+            });
+            Assert.True(On(() => w!.Controls.OfType<Label>().Any(l => l.Text == empty)));
+            Assert.False(File.Exists(Path.Combine(home, "GaldeVio Studio.lnk")));
+
+            On(() =>
+            {
+                w!.Controls.OfType<TextBox>().Single().Text = dir;
+                foreach (var c in w.Controls.OfType<CheckBox>().Where(c => c.Visible))
+                {
+                    c.Checked = false;
+                }
+                go.PerformClick();
+                return 0;
+            });
+            var t0 = DateTime.Now;
+            while (On(() => go.Text) != "Finish")
+            {
+                Assert.True((DateTime.Now - t0).TotalSeconds < 60);
+                Thread.Sleep(100);
+            }
+            Assert.True(File.Exists(Path.Combine(dir, "BridaVia.exe")));
+            Assert.True(Points(Path.Combine(home, "GaldeVio Studio.lnk"), Path.Combine(dir, "BridaVia.exe")));
+            Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "GaldeVio Studio.lnk")));
+
+            // "Start GaldeVio Studio now" stays ticked: Finish starts it and closes the window.
+            On(() =>
+            {
+                go.PerformClick();
+                return 0;
+            });
+            Assert.True(ui.Join(30000));
+            Thread.Sleep(300);
+            Assert.True(Setup.Running(dir));
+        }
+        finally
+        {
+            End(dir);
+            Environment.CurrentDirectory = cwd;
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BridaVia", false);
+        }
     }
 
     [Fact]

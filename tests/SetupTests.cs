@@ -87,6 +87,36 @@ public class SetupTests
     }
 
     [Fact]
+    public void UpdateWaitsForTheProgramRenewsWhatIsThereAndStartsItAgain()
+    {
+        var home = Home();
+        var dir = Path.Combine(home, "GaldeVio Studio");
+        var desk = Path.Combine(home, "Desktop", "GaldeVio Studio.lnk");
+        var menu = Path.Combine(home, "GaldeVio Studio.lnk");
+        Assert.Equal(0, Run(home, "/silent", "/dir=" + dir));
+        File.Delete(desk);
+        File.WriteAllText(menu, "");
+        try
+        {
+            using var app = Process.Start(Path.Combine(dir, "BridaVia.exe"))!;
+            using var update = Start(home, "/update", "/dir=" + dir, "/wait=" + app.Id);
+            Thread.Sleep(1000);
+            // The update waits for the program, which the test now ends as the program ends itself.
+            Assert.False(update.HasExited);
+            app.Kill();
+            Assert.True(update.WaitForExit(60000));
+            Assert.Equal(0, update.ExitCode);
+            Assert.False(File.Exists(desk));
+            Assert.True(Points(menu, Path.Combine(dir, "BridaVia.exe")));
+            Assert.True(Setup.Running(dir));
+        }
+        finally
+        {
+            End(dir);
+        }
+    }
+
+    [Fact]
     public void WizardInstallsFromTheWindowAndFinishStartsTheProgram()
     {
         var home = Home();

@@ -68,12 +68,15 @@ public class SetupTests
         Assert.Contains(exe, File.ReadAllText(Path.Combine(reg, "microsoft", "windows", "currentversion", "uninstall", "bridavia", "values.xml")));
         Assert.Contains("BridaVia.Project", File.ReadAllText(Path.Combine(reg, "classes", ".rbs", "values.xml")));
 
-        using (var app = Process.Start(exe)!)
+        Process.Start(exe)!.Dispose();
+        try
         {
             Thread.Sleep(300);
             Assert.Equal(3, Run(home, "/silent", "/dir=" + dir));
-            app.Kill();
-            app.WaitForExit();
+        }
+        finally
+        {
+            End(dir);
         }
 
         Assert.Equal(2, Run(home, "/silent", "/dir="));

@@ -105,6 +105,8 @@ internal sealed class Wizard : Form
             Start(browse);
         };
         _cancel.Click += (_, _) => Close();
+        // While the install runs (Cancel disabled, not yet done) the close box is refused too.
+        FormClosing += (_, e) => e.Cancel |= !_cancel.Enabled && !_done;
         Controls.Add(_go);
         Controls.Add(_cancel);
         AcceptButton = _go;
@@ -187,7 +189,8 @@ internal sealed class Wizard : Form
             return;
         }
         // Everything that could change the folder or options stays disabled while the worker runs.
-        // Cancel is disabled too, so the window cannot close mid-install.
+        // Cancel is disabled too, and FormClosing refuses the close box, so the window cannot close
+        // mid-install.
         _go.Enabled = _cancel.Enabled = browse.Enabled = _dir.Enabled = _desk.Enabled = _assoc.Enabled = false;
         _bar.Visible = true;
         // The check box values are read here on the UI thread, because the worker must not touch
@@ -291,6 +294,8 @@ internal sealed class UpdateForm : Form
         // Run starts only once the window is shown, so the handle exists before Say's first
         // BeginInvoke.
         Shown += (_, _) => Task.Run(Run);
+        // The close box is refused until Run has set the result, so the update is never cut short.
+        FormClosing += (_, e) => e.Cancel |= Result == 1;
     }
 
     /// <summary>Writes a line and moves the bar.</summary>

@@ -54,6 +54,24 @@ public class SetupTests
         }
     }
 
+    /// <summary>Runs a window on an STA thread of its own, as Main does, until it is shown.</summary>
+    private static T Show<T>(Func<T> make, out Thread ui) where T : Form
+    {
+        T? f = null;
+        var shown = new ManualResetEventSlim();
+        ui = new Thread(() =>
+        {
+            ApplicationConfiguration.Initialize();
+            f = make();
+            f.Shown += (_, _) => shown.Set();
+            Application.Run(f);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(shown.Wait(30000));
+        return f!;
+    }
+
     [Fact]
     public void SilentInstallMakesTheItemsAndAnswersWithItsExitCodes()
     {
@@ -112,6 +130,17 @@ public class SetupTests
             Assert.False(File.Exists(desk));
             Assert.True(Points(menu, Path.Combine(dir, "BridaVia.exe")));
             Assert.True(Setup.Running(dir));
+
+            // The close box is refused while the update waits for the program; it then goes on.
+            var f = Show(() => new UpdateForm(dir, 0, false, false), out var ui);
+            Assert.True((bool)f.Invoke(new Func<bool>(() =>
+            {
+                f.Close();
+                return f.Visible;
+            })));
+            End(dir);
+            Assert.True(ui.Join(60000));
+            Assert.Equal(0, f.Result);
         }
         finally
         {
@@ -128,41 +157,32 @@ public class SetupTests
         var cwd = Environment.CurrentDirectory;
         // Under Mono the Start menu shortcut lands in the working folder.
         Environment.CurrentDirectory = home;
-        Wizard? w = null;
-        using var shown = new ManualResetEventSlim();
-        var ui = new Thread(() =>
-        {
-            ApplicationConfiguration.Initialize();
-            w = new Wizard();
-            w.Shown += (_, _) => shown.Set();
-            Application.Run(w);
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
+        var w = Show(() => new Wizard(), out var ui);
         try
         {
-            Assert.True(shown.Wait(30000));
-            T On<T>(Func<T> f) => (T)w!.Invoke(f);
-            var go = On(() => w!.Controls.OfType<Button>().Single(b => b.Text == "Install"));
+            T On<T>(Func<T> f) => (T)w.Invoke(f);
+            var go = On(() => w.Controls.OfType<Button>().Single(b => b.Text == "Install"));
             On(() =>
             {
-                w!.Controls.OfType<TextBox>().Single().Text = " ";
+                w.Controls.OfType<TextBox>().Single().Text = " ";
                 go.PerformClick();
                 return 0;
             });
-            Assert.True(On(() => w!.Controls.OfType<Label>().Any(l => l.Text == empty)));
+            Assert.True(On(() => w.Controls.OfType<Label>().Any(l => l.Text == empty)));
             Assert.False(File.Exists(Path.Combine(home, "GaldeVio Studio.lnk")));
 
-            On(() =>
+            // The close box, pressed while the install runs, is refused.
+            Assert.True(On(() =>
             {
-                w!.Controls.OfType<TextBox>().Single().Text = dir;
+                w.Controls.OfType<TextBox>().Single().Text = dir;
                 foreach (var c in w.Controls.OfType<CheckBox>().Where(c => c.Visible))
                 {
                     c.Checked = false;
                 }
                 go.PerformClick();
-                return 0;
-            });
+                w.Close();
+                return w.Visible;
+            }));
             var t0 = DateTime.Now;
             while (On(() => go.Text) != "Finish")
             {

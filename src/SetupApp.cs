@@ -130,7 +130,7 @@ internal sealed class Wizard : Form
                     var pts = new PointF[6];
                     for (var i = 0; i < 6; i++)
                     {
-                        pts[i] = new PointF(cx + 7f * (float)Math.Cos((float)Math.PI / 3f * i + (float)Math.PI / 6f), cy + 7f * (float)Math.Sin((float)Math.PI / 3f * i + (float)Math.PI / 6f));
+                        pts[i] = new PointF(cx + 7f * (float)Math.Cos(Math.PI / 3 * i + Math.PI / 6), cy + 7f * (float)Math.Sin(Math.PI / 3 * i + Math.PI / 6));
                     }
                     g.DrawPolygon(grid, pts);
                 }
@@ -138,17 +138,17 @@ internal sealed class Wizard : Form
         }
         using var line = new Pen(Color.FromArgb(233, 228, 218), 1.6f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         using var accent = new Pen(Color.FromArgb(255, 106, 43), 2.2f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
-        var r = 96f;
+        var size = 96f;
         // The circle is drawn at x 52, y 96, size 96, so its centre is (100, 144).
-        var cw = 52 + r / 2;
-        var ch = 144f;
-        g.DrawEllipse(line, 52, 144 - r / 2, r, r);
-        g.DrawArc(accent, 52, 144 - r / 2, r, r, -90, 250);
+        var centreX = 52 + size / 2;
+        var centreY = 144f;
+        g.DrawEllipse(line, 52, centreY - size / 2, size, size);
+        g.DrawArc(accent, 52, centreY - size / 2, size, size, -90, 250);
         // At 160° the dot lands at about (54.9, 160.4), on the outline where the accent arc, -90°
         // plus 250°, ends.
         var a = 160.0 / 180.0 * Math.PI;
-        var dotX = cw + r / 2 * (float)Math.Cos(a);
-        var dotY = ch + r / 2 * (float)Math.Sin(a);
+        var dotX = centreX + size / 2 * (float)Math.Cos(a);
+        var dotY = centreY + size / 2 * (float)Math.Sin(a);
         using (var glow = new SolidBrush(Color.FromArgb(70, 255, 177, 74)))
         {
             g.FillEllipse(glow, dotX - 9f, dotY - 9f, 18f, 18f);

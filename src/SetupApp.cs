@@ -6,7 +6,7 @@ namespace FensaTra;
 /// <summary>The small install window.</summary>
 internal sealed class Wizard : Form
 {
-    private readonly TextBox _dir = new() { };
+    private readonly TextBox _dir = new();
     private readonly CheckBox _desk = new() { Text = "Shortcut on the desktop", Checked = true, AutoSize = true };
     private readonly CheckBox _assoc = new() { Text = "Open .rbs designs with GaldeVio Studio", Checked = true, AutoSize = true };
     private readonly CheckBox _launch = new() { Text = "Start GaldeVio Studio now", Checked = true, AutoSize = true, Visible = false };
@@ -39,7 +39,7 @@ internal sealed class Wizard : Form
 
         // The banner is 200 wide, so the text column starts at 224 and ends at 616, leaving 24 px
         // on the right of the 640-wide window.
-        const int x = 198 + 26;
+        const int x = 224;
         const int w = 392;
         Controls.Add(new Label
         {

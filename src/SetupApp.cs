@@ -341,15 +341,15 @@ internal sealed class UpdateForm : Form
             }
             // Whatever there is now is updated. A shortcut that was never made
             // is not made now.
-            var current = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "GaldeVio Studio.lnk");
+            var menu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "GaldeVio Studio.lnk");
             var desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "GaldeVio Studio.lnk");
-            var had = false;
+            var assoc = false;
             try
             {
                 using var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\.rbs");
                 // Counts as ours only when the default value is exactly "BridaVia.Project", so an
                 // .rbs association owned by another program is left alone.
-                had = k?.GetValue("") as string == "BridaVia.Project";
+                assoc = k?.GetValue("") as string == "BridaVia.Project";
             }
             catch { }
             var listed = false;
@@ -362,7 +362,7 @@ internal sealed class UpdateForm : Form
             // Each item is renewed only if the switch allows it and the item is already there. The
             // order matches the calls in Start and Main: desktop shortcut, Start menu shortcut,
             // uninstall entry, .rbs association.
-            Setup.Install(dir, _shortcuts && File.Exists(desktop), _shortcuts && File.Exists(current), _registry && listed, _registry && had, Say);
+            Setup.Install(dir, _shortcuts && File.Exists(desktop), _shortcuts && File.Exists(menu), _registry && listed, _registry && assoc, Say);
             Say(100, "Done. Opening the new version...");
             try
             {

@@ -212,7 +212,7 @@ public class SetupTests
     }
 
     [Fact]
-    public void ResolveTrimsExpandsAndRefusesNothing()
+    public void ResolveTrimsExpandsAndRefusesAnEmptyFolder()
     {
         Environment.SetEnvironmentVariable("SETUP_TEST", "x");
         Assert.Equal(Path.GetFullPath(Path.Combine("x", "GaldeVio Studio")), Setup.Resolve("  \"%SETUP_TEST%/GaldeVio Studio\" "));
